@@ -299,23 +299,23 @@ namespace NormeRo
                 request.Headers["Authorization"] = "Bearer " + _token;
             }
 
-            // A body is written only for POST and PUT. For GET it is ignored.
-            if (body != null && (method == "POST" || method == "PUT"))
-            {
-                string payload = _json.Serialize(body);
-                byte[] bytes = Encoding.UTF8.GetBytes(payload);
-                request.ContentType = "application/json; charset=utf-8";
-                // ContentLength must be set before GetRequestStream, because the header is sent
-                // when the stream opens.
-                request.ContentLength = bytes.Length;
-                using (Stream stream = request.GetRequestStream())
-                {
-                    stream.Write(bytes, 0, bytes.Length);
-                }
-            }
-
             try
             {
+                // A body is written only for POST and PUT. For GET it is ignored.
+                if (body != null && (method == "POST" || method == "PUT"))
+                {
+                    string payload = _json.Serialize(body);
+                    byte[] bytes = Encoding.UTF8.GetBytes(payload);
+                    request.ContentType = "application/json; charset=utf-8";
+                    // ContentLength must be set before GetRequestStream, because the header is sent
+                    // when the stream opens.
+                    request.ContentLength = bytes.Length;
+                    using (Stream stream = request.GetRequestStream())
+                    {
+                        stream.Write(bytes, 0, bytes.Length);
+                    }
+                }
+
                 using (var response = (HttpWebResponse)request.GetResponse())
                 using (Stream stream = response.GetResponseStream())
                 using (var reader = new StreamReader(stream, Encoding.UTF8))

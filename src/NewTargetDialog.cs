@@ -140,7 +140,7 @@ namespace NormeRo
 
         private void AddLabel(string text, int x, int y)
         {
-            Label l = new Label { Text = text, ForeColor = _pal.TextMuted };
+            Label l = new Label { Text = text, ForeColor = _pal.TextMuted, AutoSize = true };
             l.SetBounds(x, y, 316, 18);
             Controls.Add(l);
         }
