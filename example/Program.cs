@@ -60,23 +60,14 @@ namespace NormeRo.Example
             {
                 reply = client.GenerateReply(null, args[3], target == null ? 0 : target.Id,
                     target == null ? null : target.Name, null, null, null, 0);
-                foreach (ReplyCard card in reply.Replies)
-                {
-                    Console.WriteLine("4. [" + card.Tag + "] " + card.Text);
-                }
-                Console.WriteLine("4. subtext: " + reply.Subtext);
+                PrintReplies("4", reply);
             });
 
             Step("5", () =>
             {
                 if (reply != null && reply.Replies.Count > 0)
                 {
-                    AiReplyResult polished = client.PolishDraft(reply.Replies[0].Text, target == null ? 0 : target.Id, null, null);
-                    foreach (ReplyCard card in polished.Replies)
-                    {
-                        Console.WriteLine("5. [" + card.Tag + "] " + card.Text);
-                    }
-                    Console.WriteLine("5. subtext: " + polished.Subtext);
+                    PrintReplies("5", client.PolishDraft(reply.Replies[0].Text, target == null ? 0 : target.Id, null, null));
                 }
             });
 
@@ -93,6 +84,15 @@ namespace NormeRo.Example
                 }
             });
             return 0;
+        }
+
+        private static void PrintReplies(string number, AiReplyResult result)
+        {
+            foreach (ReplyCard card in result.Replies)
+            {
+                Console.WriteLine(number + ". [" + card.Tag + "] " + card.Text);
+            }
+            Console.WriteLine(number + ". subtext: " + result.Subtext);
         }
 
         /// <summary>Runs one step; a cloud error is printed as its message and the next step goes on.</summary>
