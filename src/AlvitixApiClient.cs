@@ -23,13 +23,16 @@ namespace NormeRo
         static AlvitixApiClient()
         {
             // The combined value can be rejected by runtimes that do not know every flag in it.
-            // The catch then retries with only the named enum members, and if that also fails the
-            // OS default stays in effect.
+            // The catch then retries without Tls13, and if that also fails the OS default stays in
+            // effect.
             try
             {
-                // Tls | Tls11 | Tls12 | Tls13; Ssl3 (48) intentionally excluded.
+                // Ssl3 intentionally excluded.
                 ServicePointManager.SecurityProtocol =
-                    (SecurityProtocolType)(192 | 768 | 3072 | 12288);
+                    SecurityProtocolType.Tls |
+                    SecurityProtocolType.Tls11 |
+                    SecurityProtocolType.Tls12 |
+                    SecurityProtocolType.Tls13;
             }
             catch
             {
@@ -405,8 +408,7 @@ namespace NormeRo
             }
             try
             {
-                var parsed = _json.DeserializeObject(text);
-                return parsed as Dictionary<string, object>;
+                return _json.DeserializeObject(text) as Dictionary<string, object>;
             }
             catch
             {
