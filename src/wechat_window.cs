@@ -61,7 +61,7 @@ namespace NormeRo
                 return fp;
             }
 
-            using (var thumb = new Bitmap(GridSize, GridSize, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
+            using (var thumb = new Bitmap(GridSize, GridSize, PixelFormat.Format24bppRgb))
             {
                 using (Graphics g = Graphics.FromImage(thumb))
                 {
@@ -69,10 +69,10 @@ namespace NormeRo
                     g.DrawImage(bmp, 0, 0, GridSize, GridSize);
                 }
 
-                System.Drawing.Imaging.BitmapData bd = thumb.LockBits(
+                BitmapData bd = thumb.LockBits(
                     new Rectangle(0, 0, GridSize, GridSize),
-                    System.Drawing.Imaging.ImageLockMode.ReadOnly,
-                    System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                    ImageLockMode.ReadOnly,
+                    PixelFormat.Format24bppRgb);
                 try
                 {
                     int stride = bd.Stride;
@@ -80,7 +80,7 @@ namespace NormeRo
                     var buf = new byte[rowBytes * GridSize];
                     // Format24bppRgb stores each pixel as B, G, R in memory, which is the order
                     // read below. Each 32-pixel row is 96 bytes.
-                    System.Runtime.InteropServices.Marshal.Copy(bd.Scan0, buf, 0, buf.Length);
+                    Marshal.Copy(bd.Scan0, buf, 0, buf.Length);
 
                     for (int y = 0; y < GridSize; y++)
                     {
@@ -89,11 +89,11 @@ namespace NormeRo
                         {
                             int p = rowOffset + x * 3;
                             byte b = buf[p];
-                            byte gC = buf[p + 1];
+                            byte g = buf[p + 1];
                             byte r = buf[p + 2];
                             // The weights sum to 256, so the shift divides by 256 and keeps the
                             // result within 0..255. Example: pure white (255,255,255) gives 255.
-                            int gray = (r * 77 + gC * 150 + b * 29) >> 8;
+                            int gray = (r * 77 + g * 150 + b * 29) >> 8;
                             fp[y * GridSize + x] = (byte)gray;
                         }
                     }
@@ -129,7 +129,7 @@ namespace NormeRo
             long sumDelta = 0;
             for (int i = 0; i < total; i++)
             {
-                int d = Math.Abs((int)curr[i] - (int)prev[i]);
+                int d = Math.Abs(curr[i] - prev[i]);
                 sumDelta += d;
                 // Differences below 12 gray levels count as noise for the ratios but still add to
                 // MeanAbsDelta.
